@@ -14,13 +14,19 @@ namespace ServerDeployer.FTP
         static NetworkCredential serverCredentials = new NetworkCredential("<ftp-user>", "<ftp-password>");
 
         /// <summary>
+        /// The repository root, ending in a slash. The REPOSITORY_URL environment variable points
+        /// it at another server.
+        /// </summary>
+        static String serverUrl = Environment.GetEnvironmentVariable("REPOSITORY_URL") ?? "ftp://repository.example/";
+
+        /// <summary>
         /// Rewinds the source first, so a stream that was just written to can be passed directly.
         /// It returns true whenever it returns; a failed upload comes out as an exception from
         /// GetRequestStream or GetResponse.
         /// </summary>
         public static bool PushStream(Stream stream, string destination)
         {
-            FtpWebRequest upload_request = ((FtpWebRequest)WebRequest.Create("ftp://repository.example/" + destination));
+            FtpWebRequest upload_request = ((FtpWebRequest)WebRequest.Create(serverUrl + destination));
             upload_request.Method = WebRequestMethods.Ftp.UploadFile;
             upload_request.Credentials = serverCredentials;
 
@@ -73,7 +79,7 @@ namespace ServerDeployer.FTP
         /// </summary>
         public static void CreateDir(string directory_name)
         {
-            FtpWebRequest request = ((FtpWebRequest)WebRequest.Create("ftp://repository.example/"+directory_name));
+            FtpWebRequest request = ((FtpWebRequest)WebRequest.Create(serverUrl+directory_name));
             request.Method = WebRequestMethods.Ftp.MakeDirectory;
             request.Credentials = serverCredentials;
 
@@ -105,7 +111,7 @@ namespace ServerDeployer.FTP
         /// </summary>
         public static Stream GetFileFromServer(string Filename)
         {
-            FtpWebRequest get_request = ((FtpWebRequest)WebRequest.Create("ftp://repository.example/" + Filename));
+            FtpWebRequest get_request = ((FtpWebRequest)WebRequest.Create(serverUrl + Filename));
             get_request.Method = WebRequestMethods.Ftp.DownloadFile;
             get_request.Credentials = serverCredentials;
             FtpWebResponse response = (FtpWebResponse)get_request.GetResponse();
@@ -122,7 +128,7 @@ namespace ServerDeployer.FTP
 
         public static void DownloadFile(string Filename, string DestinationFilename)
         {
-            FtpWebRequest get_request = ((FtpWebRequest)WebRequest.Create("ftp://repository.example/" + Filename));
+            FtpWebRequest get_request = ((FtpWebRequest)WebRequest.Create(serverUrl + Filename));
             get_request.Method = WebRequestMethods.Ftp.DownloadFile;
             get_request.Credentials = serverCredentials;
             FtpWebResponse response = (FtpWebResponse)get_request.GetResponse();
@@ -179,7 +185,7 @@ namespace ServerDeployer.FTP
             int rev = 0;
             try
             {
-                FtpWebRequest request = ((FtpWebRequest)WebRequest.Create("ftp://repository.example/" + directory));
+                FtpWebRequest request = ((FtpWebRequest)WebRequest.Create(serverUrl + directory));
                 request.Method = WebRequestMethods.Ftp.ListDirectory;
                 request.Credentials = serverCredentials;
                 FtpWebResponse response = (FtpWebResponse)request.GetResponse();
