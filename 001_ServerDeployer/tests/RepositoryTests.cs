@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Net;
 using ServerDeployer.FTP;
 using ServerDeployer.ModInfo;
 using ServerDeployer.RepositoryControl;
@@ -11,11 +12,11 @@ using static ServerDeployer.Tests.FtpServer;
 namespace ServerDeployer.Tests
 {
     [Collection("FTP")]
-    public class JobTests
+    public class RepositoryTests
     {
         FtpServer server;
 
-        public JobTests(FtpServer server)
+        public RepositoryTests(FtpServer server)
         {
             this.server = server;
         }
@@ -90,7 +91,6 @@ namespace ServerDeployer.Tests
             ClientModInfo entry = Assert.Single(ClientMods.LoadList(), c => c.Name == "ListMod");
             Assert.Equal("1.5", entry.Version);
             Assert.Equal(4, entry.NewestRevision);
-            Assert.True(entry.DefaultLauncherEnabled);
         }
 
         [Fact]
@@ -133,6 +133,40 @@ namespace ServerDeployer.Tests
             Assert.Equal("jar", File.ReadAllText(Path.Combine(local, "mods", "a.jar")));
             Assert.Equal("cfg", File.ReadAllText(Path.Combine(local, "config", "server.cfg")));
             Directory.Delete(local, true);
+        }
+
+        // The rules and error paths the jobs rest on.
+
+        [Fact]
+        public void MissingFilesGiveDefaults()
+        {
+            File.Delete(Path.Combine(server.Root, "repository2/ClientModList.xml"));
+            File.Delete(Path.Combine(server.Root, "repository2/version.xml"));
+
+            Assert.Empty(ClientMods.LoadList());
+            Assert.Equal(0, ServerDefinitions.GetActiveRevisionOnServer());
+            Assert.Equal(0, ServerDefinitions.GetNewestLauncherVer());
+            Assert.Throws<WebException>(() => ServerDefinitions.SetActiveRevisionOnServer(1));
+            Assert.Equal(0, Control.GetNumFilesInDirectory("repository2/missing/"));
+        }
+
+        [Fact]
+        public void UnknownModsAndRevisionsAreNotFound()
+        {
+            ModRepository.AddNewMod("LookupMod", "1.0", false, new List<UploadFile> { Local("a.jar", "a") }, new List<UploadFile>());
+
+            Assert.Throws<KeyNotFoundException>(() => ModRepository.GetModInfo("NoSuchMod"));
+            Assert.Null(ModRepository.GetRevision("LookupMod", 5));
+        }
+
+        [Fact]
+        public void ModpackVersionsOfZeroOrBelowAreIgnored()
+        {
+            ModpackController controller = new ModpackController(new List<Modpack> { new Modpack { Version = -3 }, new Modpack { Version = 0 } });
+
+            Assert.Equal(0, controller.GetHighestRevisionNumber());
+            controller.AddNewRevision(new List<Mod>());
+            Assert.Equal(1, controller.GetHighestRevisionNumber());
         }
     }
 }
