@@ -91,6 +91,13 @@ namespace ServerDeployer.Tests
             ClientModInfo entry = Assert.Single(ClientMods.LoadList(), c => c.Name == "ListMod");
             Assert.Equal("1.5", entry.Version);
             Assert.Equal(4, entry.NewestRevision);
+
+            // A list that can't be read is not replaced by an empty one.
+            String listPath = Path.Combine(server.Root, "repository2/ClientModList.xml");
+            String saved = File.ReadAllText(listPath);
+            File.WriteAllText(listPath, saved.Substring(0, saved.Length / 2));
+            Assert.Throws<InvalidOperationException>(() => ClientMods.Add(new ClientModInfo("LostMod", "1.0")));
+            File.WriteAllText(listPath, saved);
         }
 
         [Fact]
@@ -106,6 +113,17 @@ namespace ServerDeployer.Tests
             Assert.Equal(before + 2, ServerDefinitions.GetHighestRevisionNumber());
             Assert.Equal(2, ServerDefinitions.GetNewestModpackRevision().Mods[0].Rev);
             Assert.Equal(1, ServerDefinitions.GetModpackRevision(before + 1).Mods[0].Rev);
+
+            // A revision pushed from elsewhere since is found by reloading the history.
+            String definitionPath = Path.Combine(server.Root, "repository2/server_definition.xml");
+            String saved = File.ReadAllText(definitionPath);
+            File.WriteAllText(definitionPath, saved.Replace("</Modpacks>", "<Modpack Version=\"" + (before + 3) + "\"><Mods><Mod Name=\"PackMod\" Rev=\"3\" /></Mods></Modpack></Modpacks>"));
+            Assert.Equal(3, ServerDefinitions.GetModpackRevision(before + 3).Mods[0].Rev);
+
+            // A history that can't be read is not taken for an empty one.
+            File.WriteAllText(definitionPath, saved.Substring(0, saved.Length / 2));
+            Assert.Throws<InvalidOperationException>(() => ServerDefinitions.Initialize());
+            File.WriteAllText(definitionPath, saved);
         }
 
         [Fact]

@@ -68,9 +68,14 @@ namespace ServerDeployer.FTP
 
 
             FileStream file = File.OpenRead(upFile.sourceFilename);
-            PushStream(file, upFile.destinationFilename);
-            
-            file.Close();
+            try
+            {
+                PushStream(file, upFile.destinationFilename);
+            }
+            finally
+            {
+                file.Close();
+            }
             return true;
         }
 
@@ -87,6 +92,7 @@ namespace ServerDeployer.FTP
             {
                 FtpWebResponse dir_response = (FtpWebResponse)request.GetResponse();
                 Console.WriteLine("Created directory, status {0}", dir_response.StatusDescription);
+                dir_response.Close();
             }
             catch (Exception ex)
             {
@@ -118,10 +124,16 @@ namespace ServerDeployer.FTP
             Stream responseStream = response.GetResponseStream();
             MemoryStream tempStream = new MemoryStream();
 
-            responseStream.CopyTo(tempStream);
-            tempStream.Seek(0, SeekOrigin.Begin);
-            responseStream.Close();
-            response.Close();
+            try
+            {
+                responseStream.CopyTo(tempStream);
+                tempStream.Seek(0, SeekOrigin.Begin);
+            }
+            finally
+            {
+                responseStream.Close();
+                response.Close();
+            }
 
             return tempStream;
         }
@@ -143,11 +155,16 @@ namespace ServerDeployer.FTP
 
             // FileMode.Create overwrites an existing local file.
             FileStream destination = File.Open(DestinationFilename, FileMode.Create);
-            responseStream.CopyTo(destination);
-
-            destination.Close();
-            responseStream.Close();
-            response.Close();
+            try
+            {
+                responseStream.CopyTo(destination);
+            }
+            finally
+            {
+                destination.Close();
+                responseStream.Close();
+                response.Close();
+            }
         }
 
         public static Stream GetConfigFile(String Modname, String configfileName, int revision)
@@ -177,8 +194,8 @@ namespace ServerDeployer.FTP
         }
 
         /// <summary>
-        /// Counts the lines of a name listing, one line per entry. Any failure, including a missing
-        /// directory, returns 0.
+        /// Counts the lines of a name listing, one line per entry. A missing directory returns 0,
+        /// and any other failure is thrown.
         /// </summary>
         public static int GetNumFilesInDirectory(String directory)
         {
@@ -203,7 +220,7 @@ namespace ServerDeployer.FTP
 
                 return rev;
             }
-            catch
+            catch (WebException ex) when (((FtpWebResponse)ex.Response)?.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable)
             {
                 return 0;
             }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Xml.Serialization;
 using ServerDeployer.FTP;
 using System.IO;
+using System.Net;
 
 namespace ServerDeployer.RepositoryControl
 {
@@ -15,8 +16,8 @@ namespace ServerDeployer.RepositoryControl
     {
         const string ClientModInfoUrl = "repository2/ClientModList.xml";
         /// <summary>
-        /// Any failure, including a missing file, gives an empty list, so the next save starts the
-        /// file from scratch.
+        /// A missing file gives an empty list, so the next save starts the file from scratch. Any
+        /// other failure is thrown, so Update and Add never upload over a list they could not read.
         /// </summary>
         public static List<ClientModInfo> LoadList()
         {
@@ -28,7 +29,7 @@ namespace ServerDeployer.RepositoryControl
                 stream.Close();
                 return clientModInfoXml.clientModList;
             }
-            catch (Exception ex)
+            catch (WebException ex) when (((FtpWebResponse)ex.Response)?.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable)
             {
                 return new List<ClientModInfo>();
             }

@@ -4,6 +4,7 @@ using System.Xml.Serialization;
 using ServerDeployer.FTP;
 using ServerDeployer.ServerDefinition;
 using System.IO;
+using System.Net;
 
 namespace ServerDeployer.RepositoryControl
 {
@@ -27,19 +28,19 @@ namespace ServerDeployer.RepositoryControl
         }
 
         /// <summary>
-        /// A missing or unreadable file gives an empty history, so the first revision pushed
-        /// afterwards is 1.
+        /// A missing file gives an empty history, so the first revision pushed afterwards is 1.
+        /// Any other failure is thrown, and the history loaded before is kept.
         /// </summary>
         private static void GetModpackListFromServer()
         {
             try
             {
                 ServerDeployer.ServerDefinition.ModpacksXML packs = (ServerDeployer.ServerDefinition.ModpacksXML)ModpacksXmlSerializer.Deserialize(ServerDeployer.FTP.Control.GetFileFromServer(ServerDefinitionURL));
-                ModpackController = new ServerDeployer.ServerDefinition.ModpackController(packs.Modpacks);
+                ModpackController.Modpacks = packs.Modpacks;
             }
-            catch (Exception ex)
+            catch (WebException ex) when (((FtpWebResponse)ex.Response)?.StatusCode == FtpStatusCode.ActionNotTakenFileUnavailable)
             {
-                ModpackController = new ServerDeployer.ServerDefinition.ModpackController(new List<Modpack>());
+                ModpackController.Modpacks = new List<Modpack>();
             }
         }
 
@@ -192,7 +193,7 @@ namespace ServerDeployer.ServerDefinition
                     return m;
                 }
             }
-            ServerDeployer.RepositoryControl.ModRepository.InitializeModRepo(true);
+            ServerDeployer.RepositoryControl.ServerDefinitions.Initialize();
             foreach (Modpack m in Modpacks)
             {
                 if (m.Version == revision)
