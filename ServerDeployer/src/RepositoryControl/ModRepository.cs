@@ -34,14 +34,11 @@ namespace ServerDeployer.RepositoryControl
         /// </summary>
         public static ModInfo.ModInfo RetrieveModInfoFromServer(String modname)
         {
-            ModInfo.ModInfo result;
-
             foreach (String s in ModList)
             {
                 if (s == modname)
                 {
-                    result = ((ModInfoXML)ModInfoXmlSerializer.Deserialize(Control.GetFileFromServer("repository2/mods/" + modname + "/Mod.xml"))).Mod;
-                    return result;
+                    return ((ModInfoXML)ModInfoXmlSerializer.Deserialize(Control.GetFileFromServer("repository2/mods/" + modname + "/Mod.xml"))).Mod;
                 }
             }
 
@@ -49,8 +46,7 @@ namespace ServerDeployer.RepositoryControl
             {
                 if (s == modname)
                 {
-                    result = ((ModInfoXML)ModInfoXmlSerializer.Deserialize(Control.GetFileFromServer("repository2/mods/" + modname + "/Mod.xml"))).Mod;
-                    return result;
+                    return ((ModInfoXML)ModInfoXmlSerializer.Deserialize(Control.GetFileFromServer("repository2/mods/" + modname + "/Mod.xml"))).Mod;
                 }
             }
             return null;
@@ -105,16 +101,16 @@ namespace ServerDeployer.RepositoryControl
             ModInfo.ModInfo info = GetModInfo(modName);
             if (info == null) return null;
 
-            ModInfo.Revision newest = null;
+            ModInfo.Revision found = null;
             foreach (Revision r in info.Revisions)
             {
                 if (r.Rev == revisionNumber)
                 {
-                    newest = r;
+                    found = r;
                 }
             }
 
-            return newest;
+            return found;
         }
 
         /// <summary>
